@@ -1,0 +1,12 @@
+namespace Zallevia.Timetable.Service.Doman;
+
+public enum RecordingProvision
+{
+    /// <summary>
+    /// Value 1 is not defined, so the numbers should not be read as consecutive levels.
+    /// </summary>
+    Unknown = 0,
+    Optional = 2,
+    Recommended = 3,
+    Required = 4
+}

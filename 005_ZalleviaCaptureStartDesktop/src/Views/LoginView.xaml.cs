@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Zallevia.CaptureStart.Desktop.Views;
+
+public partial class LoginView : UserControl
+{
+    /// <summary>
+    /// Only loads the XAML markup; this view keeps its logic elsewhere.
+    /// </summary>
+    public LoginView() => InitializeComponent();
+}
