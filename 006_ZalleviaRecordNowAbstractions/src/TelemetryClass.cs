@@ -12,4 +12,8 @@ public enum TelemetryClass
     Audit = 1,
     Security = 2,
     Monitoring = 3,
+    WorkflowProgress = 4,
+    RequestDecision = 5,
+    Behavioural = 6,
+    Operational = 7,
 }

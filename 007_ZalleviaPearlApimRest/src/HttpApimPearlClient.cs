@@ -96,7 +96,7 @@ public sealed class HttpApimPearlClient : IApimPearlClient
                 State:          raw?.State     ?? "Unknown",
                 IsRecording:    raw?.IsRecording ?? false,
                 CurrentEventId: raw?.CurrentEventId,
-                StatusCode:     (int)resp.StatusCode);
+                RawStatusCode:  (int)resp.StatusCode);
         }
         catch (JsonException ex)
         {
