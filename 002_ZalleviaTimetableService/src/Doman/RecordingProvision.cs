@@ -8,5 +8,8 @@ public enum RecordingProvision
     Unknown = 0,
     Optional = 2,
     Recommended = 3,
-    Required = 4
+    Required = 4,
+    RootVideo = 5,
+    Lesson = 6,
+    Both = 7
 }

@@ -7,14 +7,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using Zallevia.Timetable.Service.Doman;
 using Zallevia.Timetable.Service.Interfaces;
+using Zallevia.Timetable.Service.Settings;
+using Microsoft.Extensions.Options;
 
 namespace Zallevia.Timetable.Service.TimetableProviders
 {
     public sealed class CustomApiTimetableService : ITimetableService
     {
         private readonly HttpClient _http;
-
-        private const string BaseUrl = "https://localhost:7075";
 
         /// <summary>
         /// Web defaults give camelCase names; case-insensitive matching also accepts other casings
@@ -23,13 +23,13 @@ namespace Zallevia.Timetable.Service.TimetableProviders
         private static readonly JsonSerializerOptions JsonOptions =
             new JsonSerializerOptions(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = true };
 
-        public CustomApiTimetableService(HttpClient http)
+        public CustomApiTimetableService(HttpClient http, IOptions<CustomApiOptions> options)
         {
             _http = http ?? throw new ArgumentNullException(nameof(http));
             
             // BaseAddress is set on the injected client, so a client shared with other callers is
             // redirected here; it must be set before the first request is sent on it.
-            _http.BaseAddress = new Uri(BaseUrl);
+            _http.BaseAddress = new Uri(options.Value.BaseUrl);
         }
 
         /// <summary>

@@ -77,7 +77,7 @@ namespace Zallevia.Panopto.Service
                 var blocking = new RoomBookingSummary { StartUtc = overlap.Start, EndUtc = overlap.End, Description = overlap.Session.Name };
                 return Task.FromResult(new RoomAvailabilityResult
                 {
-                    Decision = AvailabilityDecision.NoSlotAvailable,
+                    Decision = AvailabilityDecision.NotAvailable,
                     AvailableDuration = TimeSpan.Zero,
                     SlotStartUtc = nowUtc,
                     SlotEndUtc = nowUtc,
@@ -99,7 +99,7 @@ namespace Zallevia.Panopto.Service
             {
                 var none = new RoomAvailabilityResult
                 {
-                    Decision = AvailabilityDecision.NoSlotAvailable,
+                    Decision = AvailabilityDecision.NotAvailable,
                     AvailableDuration = TimeSpan.Zero,
                     SlotStartUtc = now,
                     SlotEndUtc = now,
@@ -115,12 +115,12 @@ namespace Zallevia.Panopto.Service
             // request is partial with 40 minutes.
             if (gap >= requestedDuration)
             {
-                decision = AvailabilityDecision.FullSlotAvailable;
+                decision = AvailabilityDecision.Available;
                 available = requestedDuration;
             }
             else
             {
-                decision = AvailabilityDecision.PartialSlotAvailable;
+                decision = AvailabilityDecision.AvailableForPartialTime;
                 available = gap;
             }
 
