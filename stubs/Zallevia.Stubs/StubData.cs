@@ -1,0 +1,70 @@
+// The stand-ins' state: seeded from stubdata.json at start-up, then changed only by the requests.
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Zallevia.Stubs;
+
+/// <summary>
+/// Everything the stand-ins know. Times in the file are minutes from start-up; <see cref="Load"/>
+/// turns them into UTC times. All access goes through <see cref="Gate"/>.
+/// </summary>
+public sealed class StubData
+{
+    public object Gate { get; } = new();
+
+    public List<StubUser> Users { get; init; } = [];
+    public List<StubFolder> Folders { get; init; } = [];
+    public List<StubRecorder> Recorders { get; init; } = [];
+    public List<StubSession> Sessions { get; init; } = [];
+
+    public static StubData Load(string path, DateTime startUtc)
+    {
+        var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
+        var data = JsonSerializer.Deserialize<StubData>(File.ReadAllText(path), options)
+            ?? throw new InvalidOperationException($"{path} holds no data.");
+        foreach (var session in data.Sessions)
+        {
+            session.StartUtc = startUtc.AddMinutes(session.StartMinutes);
+            session.EndUtc = session.StartUtc.AddMinutes(session.Minutes);
+        }
+
+        return data;
+    }
+}
+
+public sealed class StubUser
+{
+    public string UserKey { get; init; } = "";
+    public string Password { get; init; } = "";
+    public Guid UserId { get; init; }
+    public Guid? PersonalFolderId { get; init; }
+}
+
+public sealed class StubFolder
+{
+    public Guid Id { get; init; }
+    public string Name { get; init; } = "";
+    public bool Shared { get; init; }
+}
+
+public sealed class StubRecorder
+{
+    public Guid Id { get; init; }
+    public string Name { get; init; } = "";
+    public string ExternalId { get; init; } = "";
+    public RemoteRecorderManagement.RemoteRecorderState State { get; init; }
+    public RemoteRecorderManagement.RemoteRecorderDeviceType[] Devices { get; init; } = [];
+}
+
+public sealed class StubSession
+{
+    public Guid Id { get; init; }
+    public string Name { get; set; } = "";
+    public string? ExternalId { get; init; }
+    public Guid RecorderId { get; init; }
+    public Guid FolderId { get; init; }
+    public double StartMinutes { get; init; }
+    public double Minutes { get; init; }
+    public DateTime StartUtc { get; set; }
+    public DateTime EndUtc { get; set; }
+}
