@@ -114,6 +114,8 @@ public class Program
             });
         });
 
+        builder.Services.Configure<Zallevia.Timetable.Service.Settings.CustomApiOptions>(
+            builder.Configuration.GetSection("Timetable:CustomApi"));
         builder.Services.AddHttpClient<CustomApiTimetableService>();
         builder.Services.AddScoped<PanoptoSyntheticTimetableProvider>();
         // The provider is picked per scope from Timetable:Provider, which defaults to "Custom". An
@@ -393,7 +395,7 @@ public class Program
 
             switch (result)
             {
-                case Zallevia.RecordNow.Service.Domain.CallerIpAccessResult.NoRecorder:
+                case Zallevia.RecordNow.Service.Domain.CallerIpAccessResult.RecorderNotFound:
                     ipCheckLog.LogWarning(
                         "IpCheck:NoRecorder — {Endpoint} — recorderId={RecorderId} sourceIp={SourceIp} simulated={Simulated} traceId={TraceId}",
                         endpoint, recorderId, effectiveIp, simulated, traceId);
@@ -769,17 +771,17 @@ public class Program
                     Status = result.Decision switch
                     {
                         AvailabilityDecision.Available     => "OK",
-                        AvailabilityDecision.PartialWindow => "Partial",
-                        AvailabilityDecision.Busy          => "Busy",
+                        AvailabilityDecision.AvailableForPartialTime => "Partial",
+                        AvailabilityDecision.NotAvailable  => "Busy",
                         _                                  => "Unavailable"
                     },
                     Sub = result.Decision switch
                     {
                         AvailabilityDecision.Available     => "Recorder schedule clear",
-                        AvailabilityDecision.PartialWindow => slotEndLabel is not null
+                        AvailabilityDecision.AvailableForPartialTime => slotEndLabel is not null
                                                                 ? $"Available until {slotEndLabel}"
                                                                 : "Partial slot available",
-                        AvailabilityDecision.Busy          => "Recorder schedule blocked",
+                        AvailabilityDecision.NotAvailable  => "Recorder schedule blocked",
                         _                                  => "Recorder schedule unavailable"
                     },
                     SlotEndUtc  = result.SlotEndUtc == default ? null : (DateTime?)result.SlotEndUtc,

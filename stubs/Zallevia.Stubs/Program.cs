@@ -11,6 +11,7 @@ public class Program
         ["Urls"] = "https://localhost:5443;http://127.0.0.1:5080",
         ["Stub:ApplicationKey"] = "capture-start-stand-in-application-key",
         ["Stub:MaxPageSize"] = "2",
+        ["Stub:PearlApiKey"] = "stand-in-pearl-key",
     };
 
     public static void Main(string[] args) => Build(args).Run();
@@ -24,6 +25,8 @@ public class Program
 
         var data = StubData.Load(Path.Combine(AppContext.BaseDirectory, "stubdata.json"), DateTime.UtcNow);
         app.MapPanoptoSoap(data, app.Configuration["Stub:ApplicationKey"]!, app.Configuration.GetValue<int>("Stub:MaxPageSize"));
+        app.MapTimetable(data);
+        app.MapPearl(data, app.Configuration["Stub:PearlApiKey"]!);
         return app;
     }
 }

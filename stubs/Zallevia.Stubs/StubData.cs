@@ -16,6 +16,8 @@ public sealed class StubData
     public List<StubFolder> Folders { get; init; } = [];
     public List<StubRecorder> Recorders { get; init; } = [];
     public List<StubSession> Sessions { get; init; } = [];
+    public List<StubTimetableEvent> TimetableEvents { get; init; } = [];
+    public List<StubPearlDevice> PearlDevices { get; init; } = [];
 
     public static StubData Load(string path, DateTime startUtc)
     {
@@ -26,6 +28,12 @@ public sealed class StubData
         {
             session.StartUtc = startUtc.AddMinutes(session.StartMinutes);
             session.EndUtc = session.StartUtc.AddMinutes(session.Minutes);
+        }
+
+        foreach (var e in data.TimetableEvents.Concat<StubTimed>(data.PearlDevices.SelectMany(d => d.Events)))
+        {
+            e.StartUtc = startUtc.AddMinutes(e.StartMinutes);
+            e.EndUtc = e.StartUtc.AddMinutes(e.Minutes);
         }
 
         return data;
@@ -67,4 +75,44 @@ public sealed class StubSession
     public double Minutes { get; init; }
     public DateTime StartUtc { get; set; }
     public DateTime EndUtc { get; set; }
+}
+
+/// <summary>Something booked for a time given in the file as minutes from start-up.</summary>
+public abstract class StubTimed
+{
+    public double StartMinutes { get; init; }
+    public double Minutes { get; init; }
+    public DateTime StartUtc { get; set; }
+    public DateTime EndUtc { get; set; }
+}
+
+/// <summary>
+/// A timetabled event in a room. RecordingProvision is the timetable's number: 2 Optional,
+/// 3 Recommended, 4 Required, 5 RootVideo, 6 Lesson, 7 Both.
+/// </summary>
+public sealed class StubTimetableEvent : StubTimed
+{
+    public string RoomCode { get; init; } = "";
+    public string ActivityName { get; init; } = "";
+    public string ModuleCode { get; init; } = "";
+    public string ModuleName { get; init; } = "";
+    public string ModuleCrn { get; init; } = "";
+    public string StaffName { get; init; } = "";
+    public string StaffUserName { get; init; } = "";
+    public string RecorderName { get; init; } = "";
+    public int RecordingProvision { get; init; }
+}
+
+public sealed class StubPearlDevice
+{
+    public string Address { get; init; } = "";
+    public string State { get; set; } = "Idle";
+    public List<StubPearlEvent> Events { get; init; } = [];
+}
+
+public sealed class StubPearlEvent : StubTimed
+{
+    public string EventId { get; init; } = "";
+    public string Title { get; init; } = "";
+    public string Status { get; set; } = "";
 }

@@ -49,4 +49,10 @@ public enum StartFailureReason
     /// An unknown failure occurred.
     /// </summary>
     Unknown = 8,
+
+    /// <summary>
+    /// The start was refused before Panopto was asked, because the caller is not allowed to record
+    /// here (the desktop's licence).
+    /// </summary>
+    AuthenticationRequired = 9,
 }

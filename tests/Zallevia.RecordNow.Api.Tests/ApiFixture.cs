@@ -1,0 +1,79 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace Zallevia.RecordNow.Api.Tests;
+
+/// <summary>
+/// The API as Program.cs builds it, in Development with its own settings file, pointed at the
+/// stand-ins started on ports of their own.
+/// </summary>
+public sealed class ApiFixture : IAsyncLifetime
+{
+    public const string ApiKey = "dev-capture-start-api-key";
+    public const string B202 = "a0000000-0000-4000-8000-00000000b202";
+    public const string C105 = "a0000000-0000-4000-8000-00000000c105";
+    public const string D001 = "a0000000-0000-4000-8000-00000000d001";
+    public const string E310 = "a0000000-0000-4000-8000-00000000e310";
+    public const string F020 = "a0000000-0000-4000-8000-00000000f020";
+
+    private WebApplication? _standIns;
+    private WebApplicationFactory<Program>? _api;
+
+    public WebApplicationFactory<Program> Api => _api!;
+
+    public async Task InitializeAsync()
+    {
+        var (https, http) = (FreePort(), FreePort());
+        _standIns = Zallevia.Stubs.Program.Build([$"--urls=https://localhost:{https};http://127.0.0.1:{http}"]);
+        await _standIns.StartAsync();
+        _api = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
+            .UseEnvironment("Development")
+            .UseSetting("Panopto:BaseUrl", $"https://localhost:{https}/")
+            .UseSetting("Timetable:CustomApi:BaseUrl", $"http://127.0.0.1:{http}")
+            .UseSetting("PearlControlGateway:BaseUrl", $"http://127.0.0.1:{http}")
+            .UseSetting("RecordNow:StartOffset", "00:00:00"));
+    }
+
+    /// <summary>The API with some settings changed, as an operator would change them.</summary>
+    public WebApplicationFactory<Program> With(params (string Key, string Value)[] settings)
+        => Api.WithWebHostBuilder(b =>
+        {
+            foreach (var (key, value) in settings) b.UseSetting(key, value);
+        });
+
+    public static HttpClient Client(WebApplicationFactory<Program> api, string? key = ApiKey)
+    {
+        var client = api.CreateClient();
+        if (key is not null) client.DefaultRequestHeaders.Add("X-Api-Key", key);
+        return client;
+    }
+
+    public static async Task<JsonElement> Json(HttpResponseMessage response)
+        => await response.Content.ReadFromJsonAsync<JsonElement>();
+
+    public static async Task<JsonElement> Start(HttpClient client, object command)
+    {
+        using var response = await client.PostAsJsonAsync("/api/record-now/start", command);
+        return await Json(response);
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_api is not null) await _api.DisposeAsync();
+        if (_standIns is not null) await _standIns.DisposeAsync();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+}
