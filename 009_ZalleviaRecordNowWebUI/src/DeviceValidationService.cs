@@ -131,7 +131,7 @@ public sealed class DeviceValidationService : IDeviceValidationService
             _log.LogWarning(ex,
                 "[DeviceValidation] API unreachable during recorder resolution for sourceIp={SourceIp}",
                 sourceIp);
-            return new RecorderResolutionResult(RecorderResolutionOutcome.Error);
+            return new RecorderResolutionResult(RecorderResolutionOutcome.ApiUnreachable);
         }
     }
 

@@ -29,5 +29,6 @@ public enum RecorderResolutionOutcome
     DefaultRecorder,
     DefaultRecorderMissing,
     PanoptoQueryFailed,
+    ApiUnreachable,
     Error
 }

@@ -5,5 +5,5 @@ namespace Zallevia.RecordNow.WebUI;
 /// </summary>
 public sealed record RecorderResolutionResult(
     RecorderResolutionOutcome Outcome,
-    Guid? RecorderId,
-    string? RecorderName);
+    Guid? RecorderId = null,
+    string? RecorderName = null);

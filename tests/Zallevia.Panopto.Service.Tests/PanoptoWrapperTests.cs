@@ -18,13 +18,13 @@ public class PanoptoWrapperTests(StandInFixture standIn) : IClassFixture<StandIn
         var recorders = Recorders();
 
         var b202 = recorders.GetRemoteRecorderById(StandInFixture.B202)!;
-        Assert.Equal(("B202 Lectern", "LP:127.0.0.1;ROOM:B202", RemoteRecorderState.Idle), (b202.Name, b202.ExternalId, b202.State));
+        Assert.Equal(("B202", "LP:127.0.0.1;ROOM:B202", RemoteRecorderState.Idle), (b202.Name, b202.ExternalId, b202.State));
         Assert.Contains(b202.Devices!, d => d.DeviceType == RemoteRecorderDeviceType.CaptureCardHD2);
         Assert.Null(recorders.GetRemoteRecorderById(Guid.NewGuid()));
 
         var all = await recorders.ListAllRecordersAsync();
         Assert.Equal(5, all.Select(r => r.Id).Distinct().Count());
-        Assert.Equal([Guid.Parse("d0000000-0000-4000-8000-000000000002")], recorders.GetSessionsByRecorderName("c105 lectern"));
+        Assert.Equal([Guid.Parse("d0000000-0000-4000-8000-000000000002")], recorders.GetSessionsByRecorderName("c105"));
     }
 
     [Fact]

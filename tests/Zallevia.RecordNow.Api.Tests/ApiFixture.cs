@@ -1,10 +1,8 @@
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
-using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Zallevia.Tests.Shared;
 
 namespace Zallevia.RecordNow.Api.Tests;
 
@@ -15,27 +13,25 @@ namespace Zallevia.RecordNow.Api.Tests;
 public sealed class ApiFixture : IAsyncLifetime
 {
     public const string ApiKey = "dev-capture-start-api-key";
-    public const string B202 = "a0000000-0000-4000-8000-00000000b202";
-    public const string C105 = "a0000000-0000-4000-8000-00000000c105";
-    public const string D001 = "a0000000-0000-4000-8000-00000000d001";
-    public const string E310 = "a0000000-0000-4000-8000-00000000e310";
-    public const string F020 = "a0000000-0000-4000-8000-00000000f020";
+    public const string B202 = StandIns.B202;
+    public const string C105 = StandIns.C105;
+    public const string D001 = StandIns.D001;
+    public const string E310 = StandIns.E310;
+    public const string F020 = StandIns.F020;
 
-    private WebApplication? _standIns;
+    private StandIns? _standIns;
     private WebApplicationFactory<Program>? _api;
 
     public WebApplicationFactory<Program> Api => _api!;
 
     public async Task InitializeAsync()
     {
-        var (https, http) = (FreePort(), FreePort());
-        _standIns = Zallevia.Stubs.Program.Build([$"--urls=https://localhost:{https};http://127.0.0.1:{http}"]);
-        await _standIns.StartAsync();
+        _standIns = await StandIns.StartAsync();
         _api = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b
             .UseEnvironment("Development")
-            .UseSetting("Panopto:BaseUrl", $"https://localhost:{https}/")
-            .UseSetting("Timetable:CustomApi:BaseUrl", $"http://127.0.0.1:{http}")
-            .UseSetting("PearlControlGateway:BaseUrl", $"http://127.0.0.1:{http}")
+            .UseSetting("Panopto:BaseUrl", _standIns.Https)
+            .UseSetting("Timetable:CustomApi:BaseUrl", _standIns.Http)
+            .UseSetting("PearlControlGateway:BaseUrl", _standIns.Http)
             .UseSetting("RecordNow:StartOffset", "00:00:00"));
     }
 
@@ -66,14 +62,5 @@ public sealed class ApiFixture : IAsyncLifetime
     {
         if (_api is not null) await _api.DisposeAsync();
         if (_standIns is not null) await _standIns.DisposeAsync();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -243,7 +243,7 @@ public class LaunchModel : PageModel
                 _environment.EnvironmentName, simIp, username);
 
             var simResolution = await _deviceValidation.ResolveRecorderAsync(
-                simIp, enforce: true, HttpContext.RequestAborted);
+                simIp, forceIpCompliance: true, HttpContext.RequestAborted);
 
             _log.LogInformation(
                 "[Launch] SIMULATED resolution: simulatedIp={SimulatedIp} outcome={Outcome} recorderId={RecorderId} user={User}",
@@ -304,7 +304,7 @@ public class LaunchModel : PageModel
                     simIp, upn);
 
                 var simResolution = await _deviceValidation.ResolveRecorderAsync(
-                    simIp, enforce: true, HttpContext.RequestAborted);
+                    simIp, forceIpCompliance: true, HttpContext.RequestAborted);
                 return CreateSessionOrError(simResolution, upn, simulatedSourceIp: simIp);
             }
         }
