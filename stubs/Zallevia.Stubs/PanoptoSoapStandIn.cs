@@ -319,7 +319,13 @@ public sealed class SessionOperations(StubData data, PanoptoCaller caller, int m
         data.Sessions.RemoveAll(s => (sessionIds ?? []).Contains(s.Id));
     }
 
-    private static Folder ToContract(StubFolder f) => new() { Id = f.Id, Name = f.Name };
+    private Folder ToContract(StubFolder f) => new()
+    {
+        Id = f.Id,
+        Name = f.Name,
+        ParentFolder = f.ParentFolder,
+        ChildFolders = data.Folders.Where(c => c.ParentFolder == f.Id).Select(c => c.Id).ToArray(),
+    };
 
     private static Session ToContract(StubSession s)
     {

@@ -27,6 +27,7 @@ public class Program
         app.MapPanoptoSoap(data, app.Configuration["Stub:ApplicationKey"]!, app.Configuration.GetValue<int>("Stub:MaxPageSize"));
         app.MapTimetable(data);
         app.MapPearl(data, app.Configuration["Stub:PearlApiKey"]!);
+        app.MapLicence();
         return app;
     }
 }

@@ -53,6 +53,7 @@ public sealed class StubFolder
     public Guid Id { get; init; }
     public string Name { get; init; } = "";
     public bool Shared { get; init; }
+    public Guid? ParentFolder { get; init; }
 }
 
 public sealed class StubRecorder

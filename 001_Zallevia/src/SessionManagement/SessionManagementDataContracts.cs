@@ -33,8 +33,10 @@ namespace SessionManagement {
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "8.0.0")]
     [System.Runtime.Serialization.DataContractAttribute(Name="Folder", Namespace="http://schemas.datacontract.org/2004/07/Panopto.Server.Services.PublicAPI.V40")]
     public partial class Folder {
+        [DataMember] public System.Guid[]? ChildFolders { get; set; }
         [DataMember] public System.Guid Id { get; set; }
         [DataMember] public string? Name { get; set; }
+        [DataMember] public System.Guid? ParentFolder { get; set; }
     }
     
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Microsoft.Tools.ServiceModel.Svcutil", "8.0.0")]

@@ -11,6 +11,8 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
+[assembly: HostingStartup(typeof(Zallevia.CaptureStart.Desktop.Core.Hosting.CaptureStartHostingStartup))]
+
 namespace Zallevia.CaptureStart.Desktop.Core.Hosting;
 
 /// <summary>

@@ -138,7 +138,7 @@ public sealed class LicensedRecordNowService : IRecordNowService
             SiteHost: _config["Panopto:BaseUrl"] ?? "",
             RecorderId: recorderId,
             RecorderName: recorderName,
-            UserId: userId,
+            PanoptoUserId: userId,
             PlannedEndUtc: DateTime.UtcNow.Add(duration));
     }
 }

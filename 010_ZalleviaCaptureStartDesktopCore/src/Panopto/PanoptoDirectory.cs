@@ -87,6 +87,34 @@ public sealed class PanoptoDirectory
     }
 
     /// <summary>
+    /// The folder new recordings go into: the account's own personal folder, unless Panopto has none
+    /// for it or it is one of the shared roots; then a TargetFolder that is not Found, with the
+    /// reason recorded.
+    /// </summary>
+    public async Task<TargetFolder> FindOwnFolderAsync(string baseUrl, PanoptoCredentials credentials,
+        CancellationToken ct = default)
+    {
+        try
+        {
+            using var sessions = _clients.Sessions(baseUrl, credentials);
+            var folder = await Task.Run(() => sessions.GetPersonalFolder(), ct);
+            if (folder is null || folder.Id == Guid.Empty)
+            {
+                return NoFolder("", "Panopto has no personal folder for this account");
+            }
+
+            return IsSharedRoot(folder.Name ?? "", folder.ParentFolder, folder.ChildFolders)
+                ? NoFolder(folder.Name ?? "", "the personal folder is a shared root")
+                : new TargetFolder(folder.Id, folder.Name ?? "", "personal folder");
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _log.LogWarning(ex, "Looking up the personal folder on {Host} failed.", HostOf(baseUrl));
+            return NoFolder("", ex.GetType().Name);
+        }
+    }
+
+    /// <summary>
     /// Records the error once and returns a TargetFolder whose Found is false because Id is
     /// Guid.Empty.
     /// </summary>
