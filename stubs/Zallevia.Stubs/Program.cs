@@ -12,6 +12,8 @@ public class Program
         ["Stub:ApplicationKey"] = "capture-start-stand-in-application-key",
         ["Stub:MaxPageSize"] = "2",
         ["Stub:PearlApiKey"] = "stand-in-pearl-key",
+        ["Stub:TenantId"] = "7e4a0000-0000-4000-8000-000000000001",
+        ["Stub:SignInUser"] = "jdoe",
     };
 
     public static void Main(string[] args) => Build(args).Run();
@@ -28,6 +30,7 @@ public class Program
         app.MapTimetable(data);
         app.MapPearl(data, app.Configuration["Stub:PearlApiKey"]!);
         app.MapLicence();
+        app.MapSignIn(data, app.Configuration["Stub:TenantId"]!, app.Configuration["Stub:SignInUser"]!);
         return app;
     }
 }

@@ -44,6 +44,8 @@ public sealed class StubUser
 {
     public string UserKey { get; init; } = "";
     public string Password { get; init; } = "";
+    public string Name { get; init; } = "";
+    public string Email { get; init; } = "";
     public Guid UserId { get; init; }
     public Guid? PersonalFolderId { get; init; }
 }
