@@ -24,13 +24,7 @@ public sealed class StubData
         var options = new JsonSerializerOptions(JsonSerializerDefaults.Web) { Converters = { new JsonStringEnumConverter() } };
         var data = JsonSerializer.Deserialize<StubData>(File.ReadAllText(path), options)
             ?? throw new InvalidOperationException($"{path} holds no data.");
-        foreach (var session in data.Sessions)
-        {
-            session.StartUtc = startUtc.AddMinutes(session.StartMinutes);
-            session.EndUtc = session.StartUtc.AddMinutes(session.Minutes);
-        }
-
-        foreach (var e in data.TimetableEvents.Concat<StubTimed>(data.PearlDevices.SelectMany(d => d.Events)))
+        foreach (var e in data.Sessions.Concat<StubTimed>(data.TimetableEvents).Concat(data.PearlDevices.SelectMany(d => d.Events)))
         {
             e.StartUtc = startUtc.AddMinutes(e.StartMinutes);
             e.EndUtc = e.StartUtc.AddMinutes(e.Minutes);
@@ -67,17 +61,13 @@ public sealed class StubRecorder
     public RemoteRecorderManagement.RemoteRecorderDeviceType[] Devices { get; init; } = [];
 }
 
-public sealed class StubSession
+public sealed class StubSession : StubTimed
 {
     public Guid Id { get; init; }
     public string Name { get; set; } = "";
     public string? ExternalId { get; init; }
     public Guid RecorderId { get; init; }
     public Guid FolderId { get; init; }
-    public double StartMinutes { get; init; }
-    public double Minutes { get; init; }
-    public DateTime StartUtc { get; set; }
-    public DateTime EndUtc { get; set; }
 }
 
 /// <summary>Something booked for a time given in the file as minutes from start-up.</summary>

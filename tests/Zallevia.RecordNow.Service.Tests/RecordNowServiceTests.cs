@@ -47,14 +47,21 @@ public class RecordNowServiceTests
         Assert.Equal(StartFailureReason.FolderNotFound, (await room.Service().StartAsync(room.Command(TimeSpan.FromMinutes(5)))).FailureReason);
     }
 
-    [Fact]
-    public async Task A_blocking_booking_that_appears_while_recording_shortens_it_once_and_others_are_ignored()
+    /// <summary>A recording started for the given length, a minute in, with the recorder recording.</summary>
+    private static async Task<(Room Room, RecordNowService Service, StartResult Started)> RecordingAsync(TimeSpan length)
     {
         var room = new Room();
         var service = room.Service();
-        var started = await service.StartAsync(room.Command(TimeSpan.FromMinutes(90)));
+        var started = await service.StartAsync(room.Command(length));
         room.Now = room.Now.AddMinutes(1);
         room.State = RemoteRecorderState.Recording;
+        return (room, service, started);
+    }
+
+    [Fact]
+    public async Task A_blocking_booking_that_appears_while_recording_shortens_it_once_and_others_are_ignored()
+    {
+        var (room, service, started) = await RecordingAsync(TimeSpan.FromMinutes(90));
         room.Timetable.Add(room.Event("Drop-in", 20, RecordingProvision.Optional));
 
         var untouched = await service.GetStatusAsync(started.SessionId!.Value);
@@ -73,11 +80,7 @@ public class RecordNowServiceTests
     [Fact]
     public async Task A_booking_inside_the_buffer_ends_the_recording_three_seconds_from_now()
     {
-        var room = new Room();
-        var service = room.Service();
-        var started = await service.StartAsync(room.Command(TimeSpan.FromMinutes(60)));
-        room.Now = room.Now.AddMinutes(1);
-        room.State = RemoteRecorderState.Recording;
+        var (room, service, started) = await RecordingAsync(TimeSpan.FromMinutes(60));
         room.Timetable.Add(room.Event("Lesson", 4, RecordingProvision.RootVideo));
 
         Assert.Equal(room.Now.AddSeconds(3), (await service.GetStatusAsync(started.SessionId!.Value)).ExpectedEndUtc);

@@ -15,10 +15,18 @@ public sealed class PanoptoSiteChecker : ISiteChecker
 
     public async Task<SiteCheckResult> CheckAsync(string baseUrl, CancellationToken ct = default)
     {
-        var host = Uri.TryCreate(baseUrl, UriKind.Absolute, out var site) ? site.Host : baseUrl;
+        SiteCheckResult Unreachable(string host) => new(SiteCheckOutcome.Unreachable,
+            $"Nothing answered at {host}. Check the address, and that this PC is on your institution's network.");
+
+        if (!Uri.TryCreate(baseUrl, UriKind.Absolute, out var site))
+        {
+            return Unreachable(baseUrl);
+        }
+
+        var host = site.Host;
         try
         {
-            using var response = await _http.GetAsync(new Uri(site!, PanoptoPaths.RemoteRecorderManagement), ct);
+            using var response = await _http.GetAsync(new Uri(site, PanoptoPaths.RemoteRecorderManagement), ct);
             var page = await response.Content.ReadAsStringAsync(ct);
             return response.IsSuccessStatusCode
                 && page.Contains("RemoteRecorderManagement", StringComparison.OrdinalIgnoreCase)
@@ -27,10 +35,9 @@ public sealed class PanoptoSiteChecker : ISiteChecker
                     : new SiteCheckResult(SiteCheckOutcome.NotPanopto,
                         $"{host} answered, but it is not a Panopto site. Check the address of your Panopto site.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or UriFormatException or ArgumentNullException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            return new SiteCheckResult(SiteCheckOutcome.Unreachable,
-                $"Nothing answered at {host}. Check the address, and that this PC is on your institution's network.");
+            return Unreachable(host);
         }
     }
 }
