@@ -5,13 +5,14 @@ namespace Zallevia.CaptureStart.Desktop.Views;
 
 /// <summary>
 /// Lets a PasswordBox's password reach the view model's Password property, and be cleared from it:
-/// PasswordBox.Password cannot be bound.
+/// PasswordBox.Password cannot be bound. The default is "" so that the view model's first null
+/// differs from it and OnTextChanged runs, which subscribes to PasswordChanged.
 /// </summary>
 public static class PasswordBoxText
 {
     public static readonly DependencyProperty TextProperty = DependencyProperty.RegisterAttached(
         "Text", typeof(string), typeof(PasswordBoxText),
-        new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextChanged));
+        new FrameworkPropertyMetadata("", FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnTextChanged));
 
     public static string? GetText(DependencyObject box) => (string?)box.GetValue(TextProperty);
 
