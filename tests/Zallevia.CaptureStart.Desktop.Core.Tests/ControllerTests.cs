@@ -150,5 +150,6 @@ public class ControllerTests : IAsyncLifetime
 
         Assert.Equal(["launch 200", "recording 200", "error 200", "not-found 404"], File.ReadAllLines(Path.Combine(output, "pages.txt")));
         Assert.Contains(SelfCheck.User, File.ReadAllText(Path.Combine(output, "page-recording.visible.txt")));
+        Assert.Contains("href=\"https://panopto.dalmerel.example/Panopto/Pages/Sessions/List.aspx\"", File.ReadAllText(Path.Combine(output, "page-recording.html")));
     }
 }

@@ -40,6 +40,18 @@ public class PageTests : IClassFixture<WebApplicationFactory<Program>>
         Assert.Contains("<dd id=\"user\">jdoe</dd>", page);
         Assert.Contains("\"recorderId\":\"a0000000-0000-4000-8000-00000000b202\"", page);
         Assert.Contains("\"apiKey\":\"dev-capture-start-api-key\"", page);
+        Assert.Contains("href=\"https://localhost:5443/Panopto/Pages/Sessions/List.aspx\"", page);
+    }
+
+    [Fact]
+    public async Task The_my_folder_link_is_left_out_for_a_site_address_that_is_not_http_or_https()
+    {
+        var ftpSite = _web.WithWebHostBuilder(b => b.UseSetting("Panopto:BaseUrl", "ftp://panopto.example.ac.uk/"));
+
+        var page = await (await Launch(ftpSite.CreateClient(), ("Username", "jdoe"))).Content.ReadAsStringAsync();
+
+        Assert.Contains("<dd id=\"user\">jdoe</dd>", page);
+        Assert.DoesNotContain("Open My Panopto Folder", page);
     }
 
     [Fact]

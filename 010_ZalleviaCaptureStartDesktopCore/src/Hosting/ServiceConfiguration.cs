@@ -49,7 +49,8 @@ public static class ServiceConfiguration
 
     /// <summary>
     /// The web front end: Manual sign-in (the desktop has already signed in to Panopto), the API
-    /// with the shared key, and the registered recorder without device lookup.
+    /// with the shared key, the registered recorder without device lookup, and the Panopto site for
+    /// the page's "Open My Panopto Folder" link.
     /// </summary>
     public static IReadOnlyDictionary<string, string> ForWeb(LaunchContext ctx) => new Dictionary<string, string>
     {
@@ -62,6 +63,7 @@ public static class ServiceConfiguration
         ["RecordNowApi:AuthenticationMode"] = "ApiKey",
         ["RecordNowApi:BaseUrl"] = ctx.ApiBase,
         ["RecordNowApi:ApiKey"] = ctx.ApiKey,
+        ["Panopto:BaseUrl"] = ctx.Settings.PanoptoBaseUrl ?? "",
         ["RecordNow:HttpsRedirection"] = "false",
         ["RecordNow:DefaultFolderName"] = ctx.Folder.Name,
         ["RecordNow:DeviceValidation:Enabled"] = "false",
