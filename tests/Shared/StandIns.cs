@@ -7,13 +7,13 @@ namespace Zallevia.Tests.Shared;
 /// <summary>The stand-ins started in the test process on free ports, with the ids of what stubdata.json seeds.</summary>
 public sealed class StandIns : IAsyncDisposable
 {
-    public const string ApplicationKey = "capture-start-stand-in-application-key";
     public const string B202 = "a0000000-0000-4000-8000-00000000b202";
     public const string C105 = "a0000000-0000-4000-8000-00000000c105";
     public const string D001 = "a0000000-0000-4000-8000-00000000d001";
     public const string E310 = "a0000000-0000-4000-8000-00000000e310";
     public const string F020 = "a0000000-0000-4000-8000-00000000f020";
     public const string Catchall = "f0000000-0000-4000-8000-000000000001";
+    public const string Tenant = "7e4a0000-0000-4000-8000-000000000001";
 
     private readonly WebApplication _app;
 

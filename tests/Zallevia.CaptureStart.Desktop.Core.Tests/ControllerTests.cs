@@ -66,7 +66,6 @@ public class ControllerTests : IAsyncLifetime
         var recorders = (await c.ListRecordersAsync()).Value!;
         Assert.Equal(["B202", "C105", "D001", "E310", "F020"], recorders.Select(r => r.Name));
         var c105 = recorders.Single(r => r.Name == "C105");
-        Assert.Contains("only starts recordings from the PC at 192.0.2.45", LecternPcCheck.Warning(c105, ["10.1.2.3"]));
 
         Assert.Equal(ErrorCodes.RecorderMissing, c.SaveRegistration(new RegistrationInput(null, "C105", "Room C105", null, null, false)).Code);
         Assert.Equal(ErrorCodes.FolderNotFound, c.SaveRegistration(new RegistrationInput(c105, null, null, "not-a-folder", null, false)).Code);

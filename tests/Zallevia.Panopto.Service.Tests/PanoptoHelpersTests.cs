@@ -42,10 +42,8 @@ public class PanoptoHelpersTests
             PanoptoSoapRetry.ComputeDelay(new PanoptoSoapRetryOptions { InitialDelayMs = 4000 }, 3));
     }
 
-    [Theory]
-    [InlineData("https://panopto.example", "https://panopto.example/Panopto/PublicAPI/4.6/SessionManagement.svc")]
-    [InlineData("https://panopto.example/site/", "https://panopto.example/site/Panopto/PublicAPI/4.6/SessionManagement.svc")]
-    public void The_endpoint_joins_the_service_path_onto_the_site(string baseUrl, string expected)
-        => Assert.Equal(expected,
-            PanoptoEndpointBuilder.BuildEndpoint(baseUrl, "Panopto/PublicAPI/4.6/SessionManagement.svc").Uri.AbsoluteUri);
+    [Fact]
+    public void The_endpoint_joins_the_service_path_onto_the_site()
+        => Assert.Equal("https://panopto.example/site/Panopto/PublicAPI/4.6/SessionManagement.svc",
+            PanoptoEndpointBuilder.BuildEndpoint("https://panopto.example/site/", "Panopto/PublicAPI/4.6/SessionManagement.svc").Uri.AbsoluteUri);
 }

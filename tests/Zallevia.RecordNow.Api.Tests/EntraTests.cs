@@ -12,7 +12,6 @@ namespace Zallevia.RecordNow.Api.Tests;
 /// <summary>The API in Entra mode (its Test settings), with tokens from the sign-in stand-in.</summary>
 public class EntraTests : IAsyncLifetime
 {
-    private const string Tenant = "7e4a0000-0000-4000-8000-000000000001";
     private const string ApiScope = "api://a9100000-0000-4000-8000-000000000001/";
 
     private StandIns _standIns = null!;
@@ -37,7 +36,7 @@ public class EntraTests : IAsyncLifetime
     private async Task<string> TokenFor(string scopes)
     {
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var signIn = $"{_standIns.Https}{Tenant}/oauth2/v2.0/";
+        var signIn = $"{_standIns.Https}{StandIns.Tenant}/oauth2/v2.0/";
         var redirect = await http.GetAsync(signIn + "authorize?client_id=tests&redirect_uri=https://localhost/cb&response_mode=query&response_type=code&scope="
             + Uri.EscapeDataString(scopes));
         var code = Regex.Match(redirect.Headers.Location!.Query, "code=([^&]+)").Groups[1].Value;

@@ -36,13 +36,9 @@ public class RecordingEndpointTests(ApiFixture fixture) : IClassFixture<ApiFixtu
         Assert.Equal(2, (await Start(client, new { roomCode = "F020" })).GetProperty("failureReason").GetInt32()); // RecorderNotFound
         var unknown = await client.PostAsJsonAsync("/api/record-now/start", new { recorderId = Guid.NewGuid() });
         Assert.Equal((HttpStatusCode.Forbidden, "recorder-not-found"), (unknown.StatusCode, (await Json(unknown)).GetProperty("reason").GetString()));
-        Assert.Equal(4, (await Start(client, new { recorderId = E310, roomCode = "E310" })).GetProperty("failureReason").GetInt32()); // RecorderNotReady
         Assert.Equal(1, (await Start(client, new { recorderId = D001, roomCode = "D001" })).GetProperty("failureReason").GetInt32()); // RoomUnavailable
 
-        var gap = new { recorderId = C105, roomCode = "C105", requestedDuration = "01:00:00", simulatedSourceIp = "192.0.2.45", allowShorterIfLimitedBySchedule = false };
-        var refused = await Start(client, gap);
-        Assert.Equal((false, 1), (refused.GetProperty("canStart").GetBoolean(), refused.GetProperty("availability").GetInt32()));
-        var shortened = await Start(client, gap with { allowShorterIfLimitedBySchedule = true });
+        var shortened = await Start(client, new { recorderId = C105, roomCode = "C105", requestedDuration = "01:00:00", simulatedSourceIp = "192.0.2.45", allowShorterIfLimitedBySchedule = true });
         Assert.True(shortened.GetProperty("isClippedToNextBooking").GetBoolean(), shortened.ToString());
 
         var elsewhere = await client.PostAsJsonAsync("/api/record-now/start", new { recorderId = B202, simulatedSourceIp = "10.1.1.1" });

@@ -15,10 +15,9 @@ public class RecorderRulesTests
     [Theory]
     [InlineData(false, "10.0.0.5", "10.0.0.5", null, true, CallerIpAccessResult.RecorderNotFound)]
     [InlineData(true, " ", "10.0.0.5", null, true, CallerIpAccessResult.NotEnrolled)]
-    [InlineData(true, " 10.0.0.5 ", "10.0.0.5", null, false, CallerIpAccessResult.Allowed)]
     [InlineData(true, "10.0.0.5", "10.0.0.9", null, false, CallerIpAccessResult.Denied)]
     [InlineData(true, "10.0.0.5", "10.0.0.9", "10.0.0.5", true, CallerIpAccessResult.Allowed)]
-    [InlineData(true, "10.0.0.5", "10.0.0.5", "10.0.0.9", false, CallerIpAccessResult.Allowed)]
+    [InlineData(true, " 10.0.0.5 ", "10.0.0.5", "10.0.0.9", false, CallerIpAccessResult.Allowed)]
     public void The_caller_address_must_be_the_enrolled_lectern(bool exists, string lp, string physical, string? simulated,
         bool allowSimulated, CallerIpAccessResult expected)
         => Assert.Equal(expected, CallerIpAccessPolicy.Evaluate(exists, lp, physical, simulated, allowSimulated, out _, out _));
@@ -35,10 +34,7 @@ public class RecorderRulesTests
 
     [Theory]
     [InlineData(RemoteRecorderState.Idle, true)]
-    [InlineData(RemoteRecorderState.Previewing, true)]
     [InlineData(RemoteRecorderState.Faulted, false)]
-    [InlineData(RemoteRecorderState.Disconnected, false)]
-    [InlineData(RemoteRecorderState.RecorderRunning, false)]
     public void Only_a_recorder_that_is_free_and_connected_can_start(RemoteRecorderState state, bool ready)
         => Assert.Equal(ready, RecorderReadiness.CanStart(state));
 

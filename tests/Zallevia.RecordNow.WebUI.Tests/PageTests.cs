@@ -69,6 +69,19 @@ public class PageTests : IClassFixture<WebApplicationFactory<Program>>
     }
 
     [Fact]
+    public async Task The_warm_up_calls_the_apis_health_once_the_front_end_starts()
+    {
+        var warmed = _web.WithWebHostBuilder(b => b
+            .UseSetting("RecordNowApi:WarmupIntervalMinutes", "5")
+            .ConfigureServices(s => s.AddHttpClient(ApiWarmupService.HttpClientName).ConfigurePrimaryHttpMessageHandler(() => _api)));
+
+        _ = warmed.Server;
+        for (var i = 0; i < 50 && !_api.Asked.Contains("/health"); i++) await Task.Delay(100);
+
+        Assert.Contains("/health", _api.Asked);
+    }
+
+    [Fact]
     public async Task Not_found_pages_answer_404_and_other_errors_the_general_page()
     {
         var client = _web.CreateClient();
