@@ -130,9 +130,7 @@ public class Program {
 
         builder.Services.Configure<ForwardedHeadersOptions>(options => {
             options.ForwardedHeaders = ForwardedHeaders.XForwardedFor | ForwardedHeaders.XForwardedHost | ForwardedHeaders.XForwardedProto;
-            // Emptying both lists makes forwarded headers accepted from any source address.
-            options.KnownNetworks.Clear();
-            options.KnownProxies.Clear();
+            // Forwarded headers are accepted only from the known proxies (the loopback addresses by default).
         });
 
         builder.Services.AddDistributedMemoryCache();

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -66,6 +67,31 @@ public class PageTests : IClassFixture<WebApplicationFactory<Program>>
         Assert.Contains("Enter a valid IPv4 address.", await Simulate("10.9.9"));
         _api.Down = true;
         Assert.Contains("could not be reached to look up the room recorder", await Simulate("192.0.2.45"));
+    }
+
+    [Fact]
+    public async Task Enforced_device_validation_reads_the_callers_own_address_and_not_a_forwarded_header_it_sends()
+    {
+        var lectern = _web.WithWebHostBuilder(b => b
+            .UseSetting("RecordNow:DeviceValidation:Enabled", "true")
+            .ConfigureServices(s => s.AddSingleton<IStartupFilter>(new CallerAddress(IPAddress.Parse("203.0.113.7")))));
+        var client = lectern.CreateClient();
+        client.DefaultRequestHeaders.Add("X-Forwarded-For", "192.0.2.45");
+
+        var page = await (await Launch(client, ("Username", "jdoe"), ("EnforceDeviceValidation", "true"))).Content.ReadAsStringAsync();
+
+        Assert.Contains(_api.Asked, url => url.Contains("sourceIp=203.0.113.7"));
+        Assert.Contains("This device is not registered for Capture Start in this room.", page);
+    }
+
+    /// <summary>Gives every request the connection address of a client that is not a proxy.</summary>
+    private sealed class CallerAddress(IPAddress address) : IStartupFilter
+    {
+        public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+        {
+            app.Use((context, call) => { context.Connection.RemoteIpAddress = address; return call(); });
+            next(app);
+        };
     }
 
     [Fact]

@@ -156,6 +156,7 @@ public class LaunchModel : PageModel
             return RedirectToPage(); // Entra sends users via OnGet only
 
         // Manual mode
+        ApplySimulationContext();
         if (string.IsNullOrWhiteSpace(Username))
         {
             ValidationError = "Username is required.";

@@ -157,7 +157,7 @@ public class RecordNowModel : PageModel
     {
         RecorderId = ctx.RecorderId;
         UserUpn = ctx.Username;
-        UserDisplay = ctx.RecorderName ?? ctx.Username;
+        UserDisplay = ctx.Username;
         SimulatedSourceIp = ctx.SimulatedSourceIp ?? string.Empty;
         RoomCode = ctx.RoomDisplayName ?? ctx.RecorderId.ToString()[..8] + "…";
         MachineIdentity = "—";
