@@ -18,6 +18,7 @@ public partial class MainWindow : Window
     private string? _checkOut;
     private bool _checkDone;
     private bool _closing; // set once the app is allowed to close
+    private DispatcherTimer? _toastTimer; // the timer of the toast on screen
     private bool _recordingInProgress; // a recording is happening right now
 
     public MainWindow(MainViewModel vm)
@@ -223,9 +224,11 @@ public partial class MainWindow : Window
     {
         ToastText.Text = text;
         Toast.Visibility = Visibility.Visible;
-        // Each toast gets its own timer; an earlier timer can still hide a newer toast early.
+        // Each toast gets its own timer; a newer toast stops the earlier one's, so it is not hidden early.
+        _toastTimer?.Stop();
         var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
         timer.Tick += (_, _) => { Toast.Visibility = Visibility.Collapsed; timer.Stop(); };
+        _toastTimer = timer;
         timer.Start();
     }
 

@@ -86,23 +86,29 @@ public sealed partial class MainViewModel : ObservableObject
     public string UserLabel => controller.SignedInUser ?? _checkUser ?? "";
 
     [RelayCommand]
-    private async Task SaveSiteAsync() => await Busy("Checking…", async () =>
+    private async Task SaveSiteAsync()
     {
-        var saved = await controller.SaveSiteAsync(SiteAddress!);
-        if (!saved.Ok)
+        var changed = false;
+        await Busy("Checking…", async () =>
         {
-            Error = saved.Error;
-            return;
-        }
-        // This is cleared only after a successful save, so a rejected address keeps the
-        // change-site stage and its cancel option.
-        IsChangingSite = false;
+            var saved = await controller.SaveSiteAsync(SiteAddress!);
+            if (!saved.Ok)
+            {
+                Error = saved.Error;
+                return;
+            }
+            // This is cleared only after a successful save, so a rejected address keeps the
+            // change-site stage and its cancel option.
+            IsChangingSite = false;
 
-        // Whatever was signed in is tied to the address that just changed.
-        await controller.SignOutAsync();
-        WebStart = null;
-        await AdvanceAsync(tryRemembered: true);
-    });
+            // Whatever was signed in is tied to the address that just changed.
+            await controller.SignOutAsync();
+            WebStart = null;
+            changed = true;
+        });
+        // As in SignInAsync, the advance runs after Busy has finished, so its own Busy steps run.
+        if (changed) await AdvanceAsync(tryRemembered: true);
+    }
 
     // ---- changing the Panopto address ----
 

@@ -10,7 +10,7 @@ public partial class SiteSetupView : System.Windows.Controls.UserControl
             // Focus is deferred until after layout, because focusing a control that has only just
             // become visible can fail.
             if (e.NewValue is bool on && on)
-                Dispatcher.BeginInvoke(() => AddressBox.Focus());
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, () => AddressBox.Focus());
         };
     }
 }
