@@ -296,6 +296,8 @@ public sealed class LocalServiceHost : IAsyncDisposable
     private readonly ILogger<LocalServiceHost> _log;
     private readonly List<(string App, Thread Thread)> _running = new();
     private readonly Dictionary<string, Exception?> _failures = new();
+    // The thread of each app's newest start, under the _failures lock.
+    private readonly Dictionary<string, Thread> _latest = new();
 
     public LocalServiceHost(ILogger<LocalServiceHost> log) => _log = log;
 
@@ -375,14 +377,15 @@ public sealed class LocalServiceHost : IAsyncDisposable
                 // Reflection wraps the entry point's exception, so the inner one is recorded as
                 // the cause.
                 var cause = ex is System.Reflection.TargetInvocationException { InnerException: { } i } ? i : ex;
-                lock (_failures) _failures[app] = cause;
+                // A thread dropped by StopAsync does not report its failure against a newer start.
+                lock (_failures) if (_latest[app] == Thread.CurrentThread) _failures[app] = cause;
                 _log.LogError(cause, "{App} stopped with an error.", app);
             }
             finally
             {
                 // The lifetime is forgotten however the thread ends, so StopAsync never stops a
-                // host that has already gone.
-                HostedApps.Forget(app);
+                // host that has already gone; a dropped thread leaves a newer start's lifetime alone.
+                lock (_failures) if (_latest[app] == Thread.CurrentThread) HostedApps.Forget(app);
             }
         })
         {
@@ -390,6 +393,7 @@ public sealed class LocalServiceHost : IAsyncDisposable
             IsBackground = true,
             Name = app
         };
+        lock (_failures) _latest[app] = thread;
         thread.Start();
         _running.Add((app, thread));
     }
