@@ -1,9 +1,11 @@
+using System.Net;
+using System.Net.Security;
 using System.ServiceModel;
 using Zallevia.Panopto.Service.Settings;
 
 namespace Zallevia.Panopto.Service.Tests;
 
-/// <summary>The rules of the small Panopto helpers: the ExternalId bag, the SOAP retry and the endpoint builder.</summary>
+/// <summary>The rules of the small Panopto helpers: the ExternalId bag, the SOAP retry, the endpoint builder and the certificate bypass.</summary>
 public class PanoptoHelpersTests
 {
     [Fact]
@@ -46,4 +48,17 @@ public class PanoptoHelpersTests
     public void The_endpoint_joins_the_service_path_onto_the_site()
         => Assert.Equal("https://panopto.example/site/Panopto/PublicAPI/4.6/SessionManagement.svc",
             PanoptoEndpointBuilder.BuildEndpoint("https://panopto.example/site/", "Panopto/PublicAPI/4.6/SessionManagement.svc").Uri.AbsoluteUri);
+
+    [Fact]
+    public void A_certificate_bypass_scoped_to_the_site_accepts_a_web_request_to_that_host_only()
+    {
+        CertificateValidation.AllowInsecureServerCertificateBypass("panopto.example", warn: _ => { });
+#pragma warning disable SYSLIB0014 // ServicePointManager hands its callback the WebRequest being made.
+        bool Accepts(string url) => CertificateValidation.CustomCertificateValidation(
+            WebRequest.Create(url), null, null, SslPolicyErrors.RemoteCertificateChainErrors);
+#pragma warning restore SYSLIB0014
+
+        Assert.True(Accepts("https://panopto.example/Panopto/PublicAPI/4.6/SessionManagement.svc"));
+        Assert.False(Accepts("https://other.example/Panopto/PublicAPI/4.6/SessionManagement.svc"));
+    }
 }

@@ -76,6 +76,8 @@ public static class CertificateValidation
         return sender switch
         {
             HttpRequestMessage message => message.RequestUri?.Host,
+            // ServicePointManager's callback is handed the web request being made.
+            WebRequest request => request.RequestUri.Host,
             Uri uri => uri.Host,
             string text when Uri.TryCreate(text, UriKind.Absolute, out var uri) => uri.Host,
             string text => text,

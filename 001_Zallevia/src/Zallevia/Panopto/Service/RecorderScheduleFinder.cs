@@ -69,6 +69,12 @@ public static class RecorderScheduleFinder
                     continue;
                 }
 
+                // A session booked on several recorders is listed once.
+                if (found.Any(f => f.Id == session.Id))
+                {
+                    continue;
+                }
+
                 found.Add(new RecorderScheduledSession(
                     session.Id,
                     session.Name ?? string.Empty,
