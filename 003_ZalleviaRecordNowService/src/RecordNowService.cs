@@ -897,9 +897,10 @@ public sealed class RecordNowService : IRecordNowService
             {
                 // The record is immutable, so the flag is stored by replacing the entry and
                 // persisted, letting a later Faulted poll tell Recording from Starting after a
-                // restart.
+                // restart. A session stopped meanwhile is not tracked again.
+                var polled = active;
                 active = active with { HasEverRecorded = true };
-                _active[sessionId] = active;
+                _active.TryUpdate(sessionId, active, polled);
                 SaveTrackerFile();
             }
 
@@ -1316,15 +1317,16 @@ public sealed class RecordNowService : IRecordNowService
             $"\"{conflict.ActivityName}\" starts at {conflictLocal}. " +
             $"The recording will now end at {newEndLocal}.";
 
-        // Replaces the whole record built from the snapshot passed in, so a change stored for this
-        // session between that read and this write is lost; EndTimeUtc and TruncatedForConflict
-        // are written together so later polls skip the recheck and report the shortened end.
-        _active[active.SessionId] = active with
+        // Replaces the record only while it is still the snapshot passed in, so a session stopped
+        // or changed between that read and this write is not tracked again or overwritten;
+        // EndTimeUtc and TruncatedForConflict are written together so later polls skip the
+        // recheck and report the shortened end.
+        _active.TryUpdate(active.SessionId, active with
         {
             EndTimeUtc = newEnd,
             TruncatedForConflict = true,
             ConflictWarning = warning
-        };
+        }, active);
         SaveTrackerFile();
 
         return (newEnd, warning);
