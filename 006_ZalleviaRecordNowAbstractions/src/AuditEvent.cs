@@ -31,11 +31,11 @@ public sealed record AuditEvent
             return this;
         }
 
-        // The copy is built case-insensitive whatever comparer the current Properties use.
-        var copy = new Dictionary<string, string>(Properties, StringComparer.OrdinalIgnoreCase)
-        {
-            [key] = value,
-        };
+        // The copy is built case-insensitive whatever comparer the current Properties use; keys
+        // there that differ only by case become one, the later replacing the earlier.
+        var copy = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var (name, text) in Properties) copy[name] = text;
+        copy[key] = value;
         return this with { Properties = copy };
     }
 }
