@@ -40,6 +40,12 @@ public static class RecorderScheduleFinder
             {
                 ct.ThrowIfCancellationRequested();
 
+                // A session booked on several recorders is fetched and listed once.
+                if (found.Any(f => f.Id == sessionId))
+                {
+                    continue;
+                }
+
                 Session? session;
                 try
                 {
@@ -66,12 +72,6 @@ public static class RecorderScheduleFinder
                 {
                     log?.LogDebug("[RecorderSchedule] '{Name}' {Start:O} outside window [{From:O}–{To:O}] — skipped",
                         session.Name, startUtc, windowStartUtc, windowEndUtc);
-                    continue;
-                }
-
-                // A session booked on several recorders is listed once.
-                if (found.Any(f => f.Id == session.Id))
-                {
                     continue;
                 }
 
