@@ -7,7 +7,7 @@ public sealed class PanoptoBindingFactory : IPanoptoBindingFactory
 {
     public BasicHttpBinding CreateBinding()
     {
-        var binding = new BasicHttpBinding(BasicHttpSecurityMode.Transport)
+        return new BasicHttpBinding(BasicHttpSecurityMode.Transport)
         {
             MaxReceivedMessageSize = 50 * 1024 * 1024,
             MaxBufferSize = 50 * 1024 * 1024,
@@ -18,6 +18,5 @@ public sealed class PanoptoBindingFactory : IPanoptoBindingFactory
             CloseTimeout = TimeSpan.FromSeconds(30),
             ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max
         };
-        return binding;
     }
 }

@@ -65,7 +65,6 @@ namespace Zallevia.Panopto.Service
                 .OrderBy(b => b.Start)
                 .ToList();
 
-            var now = nowUtc;
             var horizon = nowUtc + _options.AvailabilityHorizon;
 
             // A booking covering the current instant blocks the room; a one-second probe stands in
@@ -91,7 +90,7 @@ namespace Zallevia.Panopto.Service
             // With no later booking the window ends at the configured horizon, so an empty room
             // offers AvailabilityHorizon.
             var windowEndUtc = nextBooking is null ? horizon : nextBooking.Start;
-            var gap = windowEndUtc - now;
+            var gap = windowEndUtc - nowUtc;
 
             // This runs before the requested length is considered, so a gap below
             // MinimumPartialSlot is refused even when the request would fit in it.
@@ -101,8 +100,8 @@ namespace Zallevia.Panopto.Service
                 {
                     Decision = AvailabilityDecision.NotAvailable,
                     AvailableDuration = TimeSpan.Zero,
-                    SlotStartUtc = now,
-                    SlotEndUtc = now,
+                    SlotStartUtc = nowUtc,
+                    SlotEndUtc = nowUtc,
                     BlockingBooking = nextBooking is null ? null : new RoomBookingSummary { StartUtc = nextBooking.Start, EndUtc = nextBooking.End, Description = nextBooking.Session.Name },
                     NextBooking = nextBooking is null ? null : new RoomBookingSummary { StartUtc = nextBooking.Start, EndUtc = nextBooking.End, Description = nextBooking.Session.Name }
                 };
@@ -128,8 +127,8 @@ namespace Zallevia.Panopto.Service
             {
                 Decision = decision,
                 AvailableDuration = available,
-                SlotStartUtc = now,
-                SlotEndUtc = now + available,
+                SlotStartUtc = nowUtc,
+                SlotEndUtc = nowUtc + available,
                 NextBooking = nextBooking is null ? null : new RoomBookingSummary { StartUtc = nextBooking.Start, EndUtc = nextBooking.End, Description = nextBooking.Session.Name }
             };
             return Task.FromResult(result);

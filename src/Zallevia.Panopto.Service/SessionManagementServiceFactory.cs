@@ -28,11 +28,11 @@ public sealed class SessionManagementServiceFactory : ISessionManagementServiceF
     /// Builds a service using explicit username/password credentials (SoapClientCredentials path).
     /// </summary>
     public ISessionManagementService CreateWithCredentials(string userKey, string password) =>
-        new SessionManagementService(PanoptoSoapAuth.FromCredentials(userKey, password), _options, _bindingFactory, (PanoptoSoapRetryOptions?)null);
+        new SessionManagementService(PanoptoSoapAuth.FromCredentials(userKey, password), _options, _bindingFactory, null);
 
     /// <summary>
     /// Builds a service using WbId SSO auth for a specific user key (no password), when IdP options are configured.
     /// </summary>
     public ISessionManagementService CreateWithSsoUserAuth(string userKey) =>
-        new SessionManagementService(PanoptoSoapAuth.FromSsoForUser(userKey, _options), _options, _bindingFactory, (PanoptoSoapRetryOptions?)null);
+        new SessionManagementService(PanoptoSoapAuth.FromSsoForUser(userKey, _options), _options, _bindingFactory, null);
 }
