@@ -1200,11 +1200,11 @@ public sealed class RecordNowService : IRecordNowService
     ///   True when a Timetable event's recording provision means it should
     ///   truncate the current Panopto schedule.
     /// </summary>
-    private static bool IsBlockingLateBooking(Zallevia.Timetable.Service.Doman.TimetableEvent e) =>
+    private static bool IsBlockingLateBooking(Zallevia.Timetable.Service.Domain.TimetableEvent e) =>
         e.RecordingProvision
-            is Zallevia.Timetable.Service.Doman.RecordingProvision.RootVideo
-            or Zallevia.Timetable.Service.Doman.RecordingProvision.Lesson
-            or Zallevia.Timetable.Service.Doman.RecordingProvision.Both;
+            is Zallevia.Timetable.Service.Domain.RecordingProvision.RootVideo
+            or Zallevia.Timetable.Service.Domain.RecordingProvision.Lesson
+            or Zallevia.Timetable.Service.Domain.RecordingProvision.Both;
 
     /// <summary>
     ///   Re-check the timetable from now until the recording's current end.
@@ -1223,7 +1223,7 @@ public sealed class RecordNowService : IRecordNowService
             "[RecordNow {CorrelationId}] Conflict recheck: room='{RoomCode}' window=[{From:O} → {To:O}]",
             active.CorrelationId, active.RoomCode, now, active.EndTimeUtc);
 
-        IReadOnlyList<Zallevia.Timetable.Service.Doman.TimetableEvent> liveEvents;
+        IReadOnlyList<Zallevia.Timetable.Service.Domain.TimetableEvent> liveEvents;
         try
         {
             liveEvents = await _timetable.GetEventsForRoomAsync(

@@ -6,7 +6,7 @@ using Zallevia.RecordNow.Api.Pearl;
 using Zallevia.RecordNow.Api.Telemetry;
 using Zallevia.RecordNow.Abstractions;
 using Zallevia.RecordNow.Telemetry.ApplicationInsights;
-using Zallevia.Timetable.Service.Doman;
+using Zallevia.Timetable.Service.Domain;
 using Zallevia.Timetable.Service.Interfaces;
 using Zallevia.Timetable.Service.TimetableProviders;
 using Zallevia.Panopto.Service;

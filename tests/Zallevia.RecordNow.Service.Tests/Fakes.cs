@@ -7,7 +7,7 @@ using Zallevia.Panopto.Service.Interfaces.ApiWrappers;
 using Zallevia.Panopto.Service.Settings;
 using Zallevia.RecordNow.Service.Domain;
 using Zallevia.RecordNow.Service.Interfaces;
-using Zallevia.Timetable.Service.Doman;
+using Zallevia.Timetable.Service.Domain;
 using Zallevia.Timetable.Service.Interfaces;
 
 namespace Zallevia.RecordNow.Service.Tests;

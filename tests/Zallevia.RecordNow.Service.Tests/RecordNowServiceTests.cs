@@ -1,7 +1,7 @@
 using RemoteRecorderManagement;
 using Zallevia.Panopto.Service.Domain;
 using Zallevia.RecordNow.Service.Domain;
-using Zallevia.Timetable.Service.Doman;
+using Zallevia.Timetable.Service.Domain;
 
 namespace Zallevia.RecordNow.Service.Tests;
 

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Logging.Abstractions;
 using SessionManagement;
 using Zallevia.Panopto.Service.Interfaces.ApiWrappers;
-using Zallevia.Timetable.Service.Doman;
+using Zallevia.Timetable.Service.Domain;
 using Zallevia.Timetable.Service.TimetableProviders;
 
 namespace Zallevia.Timetable.Service.Tests;

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using Zallevia.Timetable.Service.Doman;
+using Zallevia.Timetable.Service.Domain;
 
 public interface ITimetableService
 {

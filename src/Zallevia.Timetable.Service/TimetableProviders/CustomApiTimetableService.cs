@@ -5,7 +5,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Zallevia.Timetable.Service.Doman;
+using Zallevia.Timetable.Service.Domain;
 using Zallevia.Timetable.Service.Interfaces;
 using Zallevia.Timetable.Service.Settings;
 using Microsoft.Extensions.Options;

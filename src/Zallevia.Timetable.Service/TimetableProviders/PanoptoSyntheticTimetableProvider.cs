@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Zallevia.Panopto.Service.Interfaces.ApiWrappers;
-using Zallevia.Timetable.Service.Doman;
+using Zallevia.Timetable.Service.Domain;
 using Zallevia.Timetable.Service.Interfaces;
 using Microsoft.Extensions.Logging;
 using SessionManagement;

@@ -1,6 +1,6 @@
 using System;
 
-namespace Zallevia.Timetable.Service.Doman;
+namespace Zallevia.Timetable.Service.Domain;
 
 /// <summary>
 /// Start and end are expected in UTC; an end equal to the start means the length is unknown.

@@ -1,4 +1,4 @@
-namespace Zallevia.Timetable.Service.Doman;
+namespace Zallevia.Timetable.Service.Domain;
 
 public enum RecordingProvision
 {

@@ -1,6 +1,6 @@
 using System;
 
-namespace Zallevia.Timetable.Service.Doman;
+namespace Zallevia.Timetable.Service.Domain;
 
 /// <summary>
 /// All filters are optional; providers decide which ones they honour, so unused fields are silently
