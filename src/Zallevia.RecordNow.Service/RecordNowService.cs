@@ -255,7 +255,7 @@ public sealed class RecordNowService : IRecordNowService
         var recorderName = recorder.Name ?? string.Empty;
         Step("RecorderResolve", $"Resolved recorder '{recorderName}' ({recorderId}).");
 
-        // === ENHANCEMENT: Recorder readiness check ===
+        // Recorder readiness check.
         // A worker recorder can be temporarily offline, in an error state,
         // or disabled. Rather than failing later in scheduling with a less
         // friendly error, we check readiness upfront and return a clear,
@@ -372,7 +372,7 @@ public sealed class RecordNowService : IRecordNowService
         Step("SchedulePlan", $"Window: {scheduleStart:O} → {scheduleEnd:O} (UTC).");
 
         // -------------------------------------------------------------- //
-        // 3. Folder resolution.
+        // Folder resolution.
         //    DIAGNOSTIC: every step is logged with the resolver outcome and
         //    decision. This is the single most critical check when
         //    recordings land in the wrong folder — do not remove these
@@ -475,13 +475,13 @@ public sealed class RecordNowService : IRecordNowService
         }
 
         // -------------------------------------------------------------- //
-        // 4. Title.
+        // Title.
         // -------------------------------------------------------------- //
 
         var title = BuildTitle(command, scheduleStart, effectiveRoom);
 
         // -------------------------------------------------------------- //
-        // 4b. IncludeVideo toggle.
+        // IncludeVideo toggle.
         //     When the client deselects the camera:
         //       ScreenAndCamera → ScreenOnly
         //       ScreenOnly      → ScreenOnly   (unchanged)
@@ -518,7 +518,7 @@ public sealed class RecordNowService : IRecordNowService
             $"EffectiveMode={effectiveMode} isBroadcast={isBroadcast}.");
 
         // -------------------------------------------------------------- //
-        // 5. Schedule.
+        // Schedule.
         // -------------------------------------------------------------- //
         SchedulingResult scheduling;
 
@@ -580,7 +580,7 @@ public sealed class RecordNowService : IRecordNowService
         Step("ScheduleCall", $"Panopto session created: {sessionId}.");
 
         // -------------------------------------------------------------- //
-        // 6. Track in-memory.
+        // Track in-memory.
         // -------------------------------------------------------------- //
         var active = new ActiveRecording(
             SessionId: sessionId,
@@ -599,7 +599,7 @@ public sealed class RecordNowService : IRecordNowService
         _log.LogInformation("[RecordNow {CorrelationId}] StatusTracking: STORED session {SessionId}. Active count: {Count}. PID={PID} Host={Host}.", correlationId, sessionId, _active.Count, Environment.ProcessId, Environment.MachineName);
 
         // -------------------------------------------------------------- //
-        // 7. Owner metadata.
+        // Owner metadata.
         //    The Panopto owner update is currently disabled; the intended
         //    owner is only noted in the log. Not a blocking error.
         // -------------------------------------------------------------- //
