@@ -33,7 +33,7 @@ public static class RecordNowTelemetryExtensions
             var client = sp.GetService<TelemetryClient>();
             // Without a client, metrics go to the shared null instance and are dropped, while
             // audit events fall back to the application log.
-            return client is null ? (IAppMetrics)NullAppMetrics.Instance : new AppInsightsAppMetrics(client);
+            return client is null ? NullAppMetrics.Instance : new AppInsightsAppMetrics(client);
         });
         return services;
     }
