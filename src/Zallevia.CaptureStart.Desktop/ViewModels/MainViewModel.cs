@@ -198,7 +198,7 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty]
     public partial bool Remember { get; set; }
 
-    /// <summary>Why the chosen Panopto name is not the recorder this PC really uses; null when it is, or when the check is switched off (FR-9).</summary>
+    /// <summary>Why the chosen Panopto name is not the recorder this PC really uses; null when it is, or when the check is switched off.</summary>
     [ObservableProperty]
     public partial string? RecorderWarning { get; set; }
 
@@ -241,7 +241,7 @@ public sealed partial class MainViewModel : ObservableObject
         Stage = DesktopStage.Registration;
         var s = controller.Settings;
 
-        // What the last installation chose, pre-filled for this one (FR-7..FR-9).
+        // What the last installation chose, pre-filled for this one.
         RoomName = s.RoomName;
         // A room code equal to the room name is shown empty, so the field only holds a code that
         // differs from the name.
@@ -265,7 +265,7 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 Recorders.Add(r);
             }
-            // The choice this machine already made, if it is still on the server (FR-7).
+            // The choice this machine already made, if it is still on the server.
             SelectedRecorder = Recorders.FirstOrDefault(r => r.Id == s.RecorderId);
         });
     }
@@ -465,7 +465,7 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     // Ticking the box clears the warning; unticking it checks again, so switching the check back on
-    // does not quietly go on being ignored (FR-9).
+    // does not quietly go on being ignored.
     partial void OnSkipLecternPcCheckChanged(bool value) =>
         RecorderWarning = value
             ? null
