@@ -387,7 +387,7 @@ public class Program
             // Which source IP is used, physical or simulated, and how loopback is mapped onto this
             // machine's own IPv4 addresses, is settled by CallerIpAccessPolicy. This code only
             // acts on the result and logs the effective IP.
-            var result = Zallevia.RecordNow.Service.Domain.CallerIpAccessPolicy.Evaluate(
+            var result = CallerIpAccessPolicy.Evaluate(
                 recorder is not null, authorisedIp,
                 physicalSourceIp, simulatedSourceIp, allowSimulatedSourceIp, loopbackIsThisMachine,
                 loopbackIsThisMachine ? LocalMachineIpv4s() : null,
@@ -395,7 +395,7 @@ public class Program
 
             switch (result)
             {
-                case Zallevia.RecordNow.Service.Domain.CallerIpAccessResult.RecorderNotFound:
+                case CallerIpAccessResult.RecorderNotFound:
                     ipCheckLog.LogWarning(
                         "IpCheck:NoRecorder — {Endpoint} — recorderId={RecorderId} sourceIp={SourceIp} simulated={Simulated} traceId={TraceId}",
                         endpoint, recorderId, effectiveIp, simulated, traceId);
@@ -414,7 +414,7 @@ public class Program
                         extensions: new Dictionary<string, object?> { ["reason"] = "recorder-not-found" });
 
                 // The recorder is known here, so recorder! is non-null.
-                case Zallevia.RecordNow.Service.Domain.CallerIpAccessResult.NotEnrolled:
+                case CallerIpAccessResult.NotEnrolled:
                     // Not a lectern — no `LP=` enrolment key on this recorder.
                     // Logged but not an audit event.
                     ipCheckLog.LogWarning(
@@ -422,7 +422,7 @@ public class Program
                         endpoint, recorderId, recorder!.Name, effectiveIp, simulated, traceId);
                     return null;
 
-                case Zallevia.RecordNow.Service.Domain.CallerIpAccessResult.Denied:
+                case CallerIpAccessResult.Denied:
                     ipCheckLog.LogWarning(
                         "IpCheck:Denied — {Endpoint} — recorderId={RecorderId} recorderName={RecorderName} sourceIp={SourceIp} simulated={Simulated} traceId={TraceId}",
                         endpoint, recorderId, recorder!.Name, effectiveIp, simulated, traceId);
@@ -784,7 +784,7 @@ public class Program
                         AvailabilityDecision.NotAvailable  => "Recorder schedule blocked",
                         _                                  => "Recorder schedule unavailable"
                     },
-                    SlotEndUtc  = result.SlotEndUtc == default ? null : (DateTime?)result.SlotEndUtc,
+                    SlotEndUtc  = result.SlotEndUtc == default ? null : result.SlotEndUtc,
                     NextBooking = result.NextBooking is null ? null : new NextBookingInfo
                     {
                         StartUtc    = result.NextBooking.StartUtc,
@@ -826,7 +826,7 @@ public class Program
 
         app.MapGet("/api/panopto/probe", async (
             IRemoteRecorderManagementService recorders,
-            Microsoft.Extensions.Options.IOptions<PanoptoOptions> panoptoOptions,
+            IOptions<PanoptoOptions> panoptoOptions,
             ILogger<Program> logger,
             CancellationToken ct) =>
         {
@@ -925,7 +925,7 @@ public class Program
 
             try
             {
-                var found = await Zallevia.Panopto.Service.RecorderScheduleFinder
+                var found = await RecorderScheduleFinder
                     .FindScheduleInWindowAsync(recorders, sessions, recorderId, from, to, logger, ct);
 
                 // Dev-only trace: the recorder, the window and every found session, so the
