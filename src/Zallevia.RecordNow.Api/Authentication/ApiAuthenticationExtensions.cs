@@ -13,7 +13,7 @@ using System.Security.Cryptography;
 using System.Text;
 using Zallevia.RecordNow.Api.Middleware;
 
-// CAT-380 — pluggable authentication for the RecordNow API. One mode is
+// Pluggable authentication for the RecordNow API. One mode is
 // registered per environment, selected by configuration. ApiKey is the default
 // (X-Api-Key header); Entra validates bearer JWTs and requires this app's own
 // scope.
@@ -111,7 +111,7 @@ public static class ApiAuthenticationExtensions
             .AddAuthentication("Bearer")
             .AddMicrosoftIdentityWebApi(authSection.GetSection("Entra"), "Bearer");
 
-        // The consuming app's S2S token (impersonated, CAT-247) must carry the
+        // The consuming app's S2S token (impersonated) must carry the
         // recordnow scope — a token without it is authenticated but NOT
         // authorized.
         var requiredScope = authSection.GetValue<string>("Entra:RequiredScope") ?? string.Empty;
@@ -201,7 +201,7 @@ public sealed class ApiKeyAuthenticationHandler(
     private readonly IAuditLog _audit = audit ?? NullAuditLog.Instance;
 
     /// <summary>
-    /// CAT-392 #13 — records a rejected-request decision on the audit trail as a
+    /// Records a rejected-request decision on the audit trail as a
     /// request decision. Deliberately records the outcome and requester address
     /// only — NEVER the presented X-Api-Key value, so the audit trail cannot
     /// become a secondary store of credentials.

@@ -56,7 +56,7 @@ public sealed class RecorderDetailResponse
 }
 
 /// <summary>
-/// Response from the resolver endpoint that encodes CAT-381/CAT-293 routing
+/// Response from the resolver endpoint that encodes its routing
 /// semantics. In centre=null mode all four branches may fire;
 /// in centre=X mode only Ok and NotFound are possible.
 /// </summary>
