@@ -108,7 +108,7 @@ public class Program {
 
         // Server-side device validation against the API (Entra token or X-Api-Key from the WebUI host).
         builder.Services.Configure<DeviceValidationSettings>(builder.Configuration.GetSection("RecordNow:DeviceValidation"));
-        var notesApi = builder.Services.AddHttpClient<IDeviceValidationService, DeviceValidationService>(client => {
+        var deviceValidationClient = builder.Services.AddHttpClient<IDeviceValidationService, DeviceValidationService>(client => {
             // A blank BaseUrl falls back to a local address here, while the warmup service stays
             // off in that case.
             var baseUrl = string.IsNullOrWhiteSpace(apiSettings.BaseUrl) ? "https://localhost:7071" : apiSettings.BaseUrl;
@@ -122,7 +122,7 @@ public class Program {
         });
         if (apiUsesEntra) {
             builder.Services.AddTransient<RecordNowApiTokenHandler>();
-            notesApi.AddHttpMessageHandler<RecordNowApiTokenHandler>();
+            deviceValidationClient.AddHttpMessageHandler<RecordNowApiTokenHandler>();
         }
         // Named client with no base address; the warmup builds an absolute health URL itself.
         builder.Services.AddHttpClient(ApiWarmupService.HttpClientName);
