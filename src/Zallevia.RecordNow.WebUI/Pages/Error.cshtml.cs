@@ -17,7 +17,7 @@ public class ErrorModel : PageModel
 
     public int? StatusCode { get; set; }
 
-    public bool IsNotFound => StatusCode == 404;
+    public bool IsNotFound => StatusCode == StatusCodes.Status404NotFound;
 
     public void OnGet(int? code = null)
     {
