@@ -1,7 +1,7 @@
 namespace Zallevia.CaptureStart.Desktop.Core;
 
 /// <summary>
-/// The unified first-run journey, as design-v3 draws it. The stage is worked out from the
+/// The unified first-run journey. The stage is worked out from the
 /// state on disk and flow in hand rather than stored — so a fresh start always picks up
 /// where the last one stopped, and an older saved settings file needs no migration.
 /// </summary>
@@ -13,7 +13,7 @@ public enum DesktopStage
     /// <summary>Signed out or no stored password yet.</summary>
     SignIn,
 
-    /// <summary>Signed in but no recorder registered; flow is RegisterExistingRecorder.</summary>
+    /// <summary>Signed in but no recorder registered.</summary>
     Registration,
 
     /// <summary>Registered: handing over to the headless host.</summary>

@@ -2,7 +2,7 @@ namespace Zallevia.CaptureStart.Desktop.Core.Diagnostics;
 
 /// <summary>
 /// Stable codes for the things that go wrong on the desktop, printed on every message and
-/// written to the log. F00076 — shared with the Host: the scheme and codes are identical,
+/// written to the log. They are shared with the Host: the scheme and codes are identical,
 /// so a support case reads the same whichever of the two raised it.
 ///
 /// <para>Six of these are the "registration code unreachable" case companies asked for:
