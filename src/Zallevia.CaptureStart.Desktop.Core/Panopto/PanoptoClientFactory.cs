@@ -2,6 +2,7 @@ using Zallevia.Panopto.Service;
 using Zallevia.Panopto.Service.Interfaces.ApiWrappers;
 using Zallevia.Panopto.Service.Settings;
 using Microsoft.Extensions.Options;
+using Zallevia.CaptureStart.Desktop.Core.Setup;
 
 namespace Zallevia.CaptureStart.Desktop.Core.Panopto;
 
@@ -23,8 +24,8 @@ public sealed class PanoptoClientFactory : IPanoptoClientFactory
     public static PanoptoOptions OptionsFor(string baseUrl, PanoptoCredentials c) => new()
     {
         BaseUrl = baseUrl,
-        RemoteRecorderManagementPath = "Panopto/PublicAPI/4.2/RemoteRecorderManagement.svc",
-        SessionManagementPath = "Panopto/PublicAPI/4.6/SessionManagement.svc",
+        RemoteRecorderManagementPath = PanoptoPaths.RemoteRecorderManagement,
+        SessionManagementPath = PanoptoPaths.SessionManagement,
         SoapAuthMode = "UsernamePassword",
         Username = c.Username,
         Password = c.Password,

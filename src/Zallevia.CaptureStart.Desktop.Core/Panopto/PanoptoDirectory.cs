@@ -81,8 +81,8 @@ public sealed class PanoptoDirectory
             _log.LogWarning(ex, "Listing recorders on {Host} failed.", HostOf(baseUrl));
             // Every listing failure gets this one message and code, whatever the cause.
             const string message = "Capture Start couldn't read the list of recorders from Panopto. This account may not be allowed to see them; try an administrator's account.";
-            _errors.Record(message, "CS-ROOM-01");
-            return DirectoryResult<IReadOnlyList<RecorderChoice>>.Fail(message, "CS-ROOM-01");
+            _errors.Record(message, ErrorCodes.RecordersList);
+            return DirectoryResult<IReadOnlyList<RecorderChoice>>.Fail(message, ErrorCodes.RecordersList);
         }
     }
 
@@ -120,7 +120,7 @@ public sealed class PanoptoDirectory
     /// </summary>
     TargetFolder NoFolder(string name, string why)
     {
-        _errors.Record(FolderNotFound, "CS-FOLD-01");
+        _errors.Record(FolderNotFound, ErrorCodes.FolderNotFound);
         _log.LogInformation("No folder to record into ({Why}).", why);
         return new TargetFolder(Guid.Empty, name, "personal folder lookup", FolderNotFound);
     }
@@ -155,12 +155,12 @@ public sealed class PanoptoDirectory
         // after them or it would swallow them.
         return ex switch
         {
-            FaultException => ($"Panopto did not accept that username and password. If you normally sign in to Panopto through your institution's own login page, this account may not have a Panopto password.", "CS-AUTH-01"),
-            EndpointNotFoundException => ($"Capture Start could not reach Panopto at {host}. Check this PC is on your institution's network, then try again.", "CS-AUTH-02"),
-            SecurityNegotiationException => ($"Capture Start could not make a secure connection to {host}.", "CS-AUTH-02"),
-            TimeoutException => ($"Panopto at {host} did not answer in time. Please try again.", "CS-AUTH-02"),
-            CommunicationException => ($"{host} answered, but not like Panopto's sign-in service. Check the Panopto site in Settings.", "CS-AUTH-02"),
-            _ => ($"Capture Start could not sign in to Panopto. Use Copy diagnostics and send the result to whoever supports Capture Start.", "CS-AUTH-02"),
+            FaultException => ($"Panopto did not accept that username and password. If you normally sign in to Panopto through your institution's own login page, this account may not have a Panopto password.", ErrorCodes.SignInRefused),
+            EndpointNotFoundException => ($"Capture Start could not reach Panopto at {host}. Check this PC is on your institution's network, then try again.", ErrorCodes.SignInFailed),
+            SecurityNegotiationException => ($"Capture Start could not make a secure connection to {host}.", ErrorCodes.SignInFailed),
+            TimeoutException => ($"Panopto at {host} did not answer in time. Please try again.", ErrorCodes.SignInFailed),
+            CommunicationException => ($"{host} answered, but not like Panopto's sign-in service. Check the Panopto site in Settings.", ErrorCodes.SignInFailed),
+            _ => ($"Capture Start could not sign in to Panopto. Use Copy diagnostics and send the result to whoever supports Capture Start.", ErrorCodes.SignInFailed),
         };
     }
 }
