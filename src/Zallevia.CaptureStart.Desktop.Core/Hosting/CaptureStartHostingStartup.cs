@@ -37,13 +37,13 @@ public sealed class CaptureStartHostingStartup : IHostingStartup
             }
         });
 
-        builder.ConfigureServices((_, services) =>
+        builder.ConfigureServices((context, services) =>
         {
             services.AddHostedService(sp => new LifetimeRegistration(
-                _.HostingEnvironment.ApplicationName,
+                context.HostingEnvironment.ApplicationName,
                 sp.GetRequiredService<IHostApplicationLifetime>()));
 
-            if (string.Equals(_.HostingEnvironment.ApplicationName, "Zallevia.RecordNow.Api", StringComparison.Ordinal))
+            if (string.Equals(context.HostingEnvironment.ApplicationName, "Zallevia.RecordNow.Api", StringComparison.Ordinal))
             {
                 services.AddSingleton<IStartupFilter, LecternLookupStartupFilter>();
             }
