@@ -4,6 +4,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Threading;
 using Zallevia.CaptureStart.Desktop.Core;
+using Zallevia.CaptureStart.Desktop.Core.Diagnostics;
 using Zallevia.CaptureStart.Desktop.ViewModels;
 using Microsoft.Web.WebView2.Core;
 
@@ -88,11 +89,11 @@ public partial class MainWindow : Window
         catch (WebView2RuntimeNotFoundException ex)
         {
             // Both failures use the same code; only the user-facing text differs.
-            _vm.ReportWebViewProblem(NoWebView, "CS-HOST-02", ex);
+            _vm.ReportWebViewProblem(NoWebView, ErrorCodes.WebViewMissing, ex);
         }
         catch (Exception ex) // a DLL present but the runtime unusable, or a load failure
         {
-            _vm.ReportWebViewProblem(WebViewFailed, "CS-HOST-02", ex);
+            _vm.ReportWebViewProblem(WebViewFailed, ErrorCodes.WebViewMissing, ex);
         }
     }
 
